@@ -6,7 +6,7 @@ using System.Data;
 using System.Xml;
 using System.Security.Cryptography;
 using System.IO;
-using Utility;
+using Listen.Utility;
 
 namespace NorviVo {
 	/// <summary>

@@ -5,8 +5,8 @@ using System.Xml;
 using System.Security.Cryptography;
 using System.IO;
 
-using xmldsigSellaza;
 using Security.Cryptography;
+using RSACng = Security.Cryptography.RSACng;
 using Ionic.Zlib;
 
 

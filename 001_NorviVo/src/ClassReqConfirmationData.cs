@@ -1,5 +1,3 @@
-using xmldsigSellaza;
-
 namespace NorviVo
 {
     /// <summary>
