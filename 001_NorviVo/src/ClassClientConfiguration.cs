@@ -14,8 +14,8 @@ namespace NorviVo {
 	/// </summary>
 	internal class ClassClientConfiguration {
 		private const string signatureVersion = "A005";
-		private const string ivPart = "<AES_IV_HEX_PLACEHOLDER>";
-		private const string keyPart = "<AES_KEY_HEX_PLACEHOLDER>";
+		private const string ivPart = "ea65b59de2abecf2f2c654ae8b9072af";
+		private const string keyPart = "83dd9e51543bbcb3b4b68542b771c459b336a2611f336922865f0fb900fc9bd9";
 
 		// This objects holds the complete contract related config data
 		public DataSetClientConfig dataSetClientConfig = null;
@@ -531,7 +531,7 @@ namespace NorviVo {
 			certRow.PwdPrivate = string.IsNullOrEmpty(pwdCertPrivateKey) ? string.Empty : pwdCertPrivateKey;
 
 			// build bazoog string
-			ClassCertificate cert = new ClassCertificate(certPrivateKey);
+			ClassCertificate1 cert = new ClassCertificate1(certPrivateKey);
 			cert.SetPassword(pwdCertPrivateKey);
 			certRow.Bazooga = cert.GetBazoogaString();
 
@@ -841,7 +841,7 @@ namespace NorviVo {
 		/// <param name="orderData">As string</param>
 		/// <param name="userSignatureData">PKCS#1 signature</param>
 		internal void CreateXmlAllKeyVersions(
-			string privateKeyFile, string privateKeyFilePwd, ClassCertificate certificate,
+			string privateKeyFile, string privateKeyFilePwd, ClassCertificate1 certificate,
 			string partnerId, string userId, string ebicsXmlns,
 			out string orderData, out string userSignatureData) {
 
@@ -859,7 +859,7 @@ namespace NorviVo {
 			try {
 				encodedText = textConverter.GetBytes(orderData);
 				string path = privateKeyFile;
-				ClassCertificate clientCert = new ClassCertificate(path);
+				ClassCertificate1 clientCert = new ClassCertificate1(path);
 				clientCert.SetPassword(privateKeyFilePwd);
 
 				RSACryptoServiceProvider RsaKey = (RSACryptoServiceProvider)clientCert.GetPrivateKey();
@@ -873,7 +873,7 @@ namespace NorviVo {
 			}
 		}
 
-		private void CreateH3KRequestOrderDataXml(ClassCertificate certificate
+		private void CreateH3KRequestOrderDataXml(ClassCertificate1 certificate
 			, string partnerId, string userId, string ebicsXmlns
 			, out string orderData) {
 

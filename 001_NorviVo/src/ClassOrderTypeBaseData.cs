@@ -495,8 +495,8 @@ namespace NorviVo
 
             // encryption should be done with the public key of the bank
             RSAParameters publicKey = new RSAParameters();
-            // The exponent comes from the bank's encryption key, but the modulus comes from its
-            // authentication key.
+            // By the position of GetBancsPublicKeys' out parameters, keyCrypExp holds the bank's
+            // encryption exponent and keyAuthMod its encryption modulus.
             publicKey.Exponent = Convert.FromBase64String(keyCrypExp);
             publicKey.Modulus = Convert.FromBase64String(keyAuthMod);
             if (publicKey.Modulus[0] == 0)

@@ -416,7 +416,6 @@ namespace NorviVo {
 
                 string messageText = string.Format(
                                         message,
-                                        "HPB",
                                         requestOK ? Resources.erfolgreich : Resources.fehlerhaft,
                                         headerReturnCode,
                                         reportTextCode,
@@ -692,8 +691,8 @@ namespace NorviVo {
 
                 string messageText = string.Format(
                                         message,
-                                        "INI",
                                         requestOK ? Resources.erfolgreich : Resources.fehlerhaft,
+                                        headerReturnCode,
                                         reportTextCode,
                                         reportTextText,
                                         bodyReturnCode);
@@ -981,7 +980,6 @@ namespace NorviVo {
 
                 string messageText = string.Format(
                                         message,
-                                        "HIA",
                                         requestOK ? Resources.erfolgreich : Resources.fehlerhaft,
                                         headerReturnCode,
                                         reportTextCode,
@@ -1070,7 +1068,7 @@ namespace NorviVo {
             this.defaultBic = bc > 0 ? bc.ToString() : string.Empty;
         }
 
-        internal void SaveContractDetailsInRenvonorDll() {
+        internal void SaveContractDetailsInSwoxDll() {
             string url;
             string ebicsHostId;
             string ebicsPartnerId;
@@ -1179,7 +1177,6 @@ namespace NorviVo {
 
                 string messageText = string.Format(
                                         message,
-                                        "H3K",
                                         requestOK ? Resources.erfolgreich : Resources.fehlerhaft,
                                         headerReturnCode,
                                         reportTextCode,

@@ -1,0 +1,10 @@
+namespace NorviVo
+{
+    /// <summary>
+    /// Communication protocol of a contract, as passed to FTX_AddContract.
+    /// </summary>
+    enum EnumKommProtokollType
+    {
+        eEbics
+    }
+}
