@@ -542,7 +542,7 @@ namespace NorviVo
 
           }
 
-        private string CreateHash(string exponent, string modulus)
+        protected string CreateHash(string exponent, string modulus)
         {
             // This throws IndexOutOfRangeException if the string is empty or made only of '0'
             // characters.

@@ -110,19 +110,13 @@ namespace NorviVo
 
         private void AppendDigest(XmlElement digests, string name, string version, string exponentB64, string modulusB64)
         {
-            // hex in lower case without leading '0', "<exp> <mod>", SHA-256
-            string exponent = BytesToHexString(Convert.FromBase64String(exponentB64)).ToLower().TrimStart('0');
-            string modulus = BytesToHexString(Convert.FromBase64String(modulusB64)).ToLower().TrimStart('0');
-            byte[] hash;
-            using (SHA256 sha = SHA256.Create())
-            {
-                hash = sha.ComputeHash(Encoding.ASCII.GetBytes(exponent + " " + modulus));
-            }
+            string exponent = BytesToHexString(Convert.FromBase64String(exponentB64)).ToLower();
+            string modulus = BytesToHexString(Convert.FromBase64String(modulusB64)).ToLower();
 
             XmlElement digest = digests.OwnerDocument.CreateElement(name, digests.NamespaceURI);
             digest.SetAttribute("Version", version);
             digest.SetAttribute("Algorithm", ebicsDigestMethod);
-            digest.InnerText = Convert.ToBase64String(hash);
+            digest.InnerText = CreateHash(exponent, modulus);
             digests.AppendChild(digest);
         }
     }

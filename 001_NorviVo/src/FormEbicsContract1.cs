@@ -1021,7 +1021,12 @@ namespace NorviVo {
                 ClassKeyLetter keyLetter = new ClassKeyLetter(config.keysIni, config.keysHiaAuth, config.keysHiaCryp);
 
                 keyLetter.CreateHtmlLetter(this.partnerId, this.userid, keyLetterFileHtml);
-                System.Diagnostics.Process.Start(keyLetterFileHtml);
+                // Mono cannot shell-execute a document on Linux; xdg-open opens it there.
+                if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                    System.Diagnostics.Process.Start("xdg-open", keyLetterFileHtml);
+                } else {
+                    System.Diagnostics.Process.Start(keyLetterFileHtml);
+                }
 
                 // State 3 is stored as soon as the letter has been opened. No confirmation that it
                 // was printed is asked for.

@@ -20,7 +20,15 @@ namespace NorviVo.Tests
 
             public Contract()
             {
-                KeyExchange.ToState5(DbDir, Bank);
+                try
+                {
+                    KeyExchange.ToState5(DbDir, Bank);
+                }
+                catch
+                {
+                    Bank.Dispose();
+                    throw;
+                }
             }
 
             public void Dispose()
@@ -183,10 +191,10 @@ namespace NorviVo.Tests
             string a = File1("ubs1.dta", "01" + RandomText(200)), b = File1("ubs2.dta", "01" + RandomText(250));
             byte[] bBytes = File.ReadAllBytes(b);
             // The bank makes no ACK itself: hand one out as soon as the second upload lands.
-            bool done = false;
+            var done = new ManualResetEventSlim();
             var dropper = new Thread(() =>
             {
-                while (!done)
+                while (!done.Wait(1))
                 {
                     try
                     {
@@ -199,13 +207,12 @@ namespace NorviVo.Tests
                     catch (IOException)
                     {
                     }
-                    Thread.Sleep(1);
                 }
             });
             dropper.Start();
 
             Run(Job(1, 100, a, 230), Job(2, 100, b, 230));
-            done = true;
+            done.Set();
             dropper.Join();
 
             AssertResult(1, "9", "Warning!!! Unexpected ACK");
