@@ -63,7 +63,13 @@ namespace NorviVo
             XmlNode header = root.SelectSingleNode("*[local-name()='header']");
             root.InsertAfter(authSignature, header);
 
-            byte[] signature = keysHiaAuth.GetRsaProvider().SignData(GetCanonicalBytes(signedInfo), "SHA256");
+            // SignedInfo is canonicalised as the bank reads it: in the sent text, where its ds
+            // prefix is declared.
+            XmlDocument sent = new XmlDocument();
+            sent.PreserveWhitespace = true;
+            sent.LoadXml(doc.OuterXml);
+            XmlElement sentSignedInfo = (XmlElement)sent.GetElementsByTagName("SignedInfo", xmlnsDs)[0];
+            byte[] signature = keysHiaAuth.GetRsaProvider().SignData(GetCanonicalBytes(sentSignedInfo), "SHA256");
             AppendDs(authSignature, "SignatureValue").InnerText = Convert.ToBase64String(signature);
 
             signedXml = doc.OuterXml;
@@ -77,15 +83,13 @@ namespace NorviVo
         }
 
         /// <summary>
-        /// Inclusive C14N of one element, taken on its own into a new document.
+        /// Inclusive C14N of one element in place, as a subset of its own document, so that it
+        /// keeps the namespace declarations it inherits from its ancestors.
         /// </summary>
         internal static byte[] GetCanonicalBytes(XmlElement element)
         {
-            XmlDocument single = new XmlDocument();
-            single.PreserveWhitespace = true;
-            single.AppendChild(single.ImportNode(element, true));
             XmlDsigC14NTransform transform = new XmlDsigC14NTransform(false);
-            transform.LoadInput(single);
+            transform.LoadInput(element.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*"));
             return ((MemoryStream)transform.GetOutput(typeof(Stream))).ToArray();
         }
 

@@ -534,13 +534,11 @@ namespace EbicsBank
             }
         }
 
-        /// <summary>Inclusive C14N of one element, taken into a document of its own.</summary>
+        /// <summary>Inclusive C14N of one element in place, with the namespaces it inherits.</summary>
         static byte[] Canonical(XmlElement e)
         {
-            var d = new XmlDocument { PreserveWhitespace = true };
-            d.AppendChild(d.ImportNode(e, true));
             var t = new XmlDsigC14NTransform(false);
-            t.LoadInput(d);
+            t.LoadInput(e.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*"));
             return ((MemoryStream)t.GetOutput(typeof(Stream))).ToArray();
         }
 

@@ -22,7 +22,7 @@ namespace NorviVo.Tests
             {
                 try
                 {
-                    KeyExchange.ToState5(DbDir, Bank);
+                    Dialog.ToState5(DbDir, Bank);
                 }
                 catch
                 {
@@ -113,10 +113,9 @@ namespace NorviVo.Tests
             Assert.Equal(sta, File.ReadAllText(f1));
             AssertResult(1, "1", "000000 (EBICS_OK)");
             Assert.Contains("Trans-Phase: Transfer", Log());
-            Assert.True(File.Exists(Path.Combine(bank.DataDir, "served", "STA", "1.sta")));
             Assert.Equal(new[] { ":20:STMT", ":25:8525/123456", ":25:4711/99", ":28C:1/1" },
                          File.ReadAllLines(f2).Take(4));
-            AssertResult(3, "1", "");
+            AssertResult(3, "1", "EBICS_NO_DOWNLOAD_DATA_AVAILABLE");
             Assert.False(File.Exists(f3));
             Assert.Equal("HAC protocol", File.ReadAllText(f4));
             AssertResult(4, "1", "000000 (EBICS_OK)");

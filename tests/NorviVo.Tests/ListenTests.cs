@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NorviVo.Tests
 {
-    /// <summary>The Listen part, started as the README does: the code-list job (L1-L3) and the two extractors (L4, L5).</summary>
+    /// <summary>The Listen part, started as the README does: the code-list job (build a list, new keys, one code) and the two e-document extractors.</summary>
     public class ListenTests
     {
         static readonly Regex Hex32 = new Regex("^[0-9A-F]{32}$"), Hex64 = new Regex("^[0-9A-F]{64}$");
@@ -33,7 +33,7 @@ namespace NorviVo.Tests
             string txt = Path.Combine(work, "codes.txt"), target = Path.Combine(work, "lists");
             File.WriteAllText(txt, Codes(-1) + "\r\n");
 
-            // L1: action 1 without IV builds <target>\98.K1.xml with new keys.
+            // Action 1 without IV builds <target>\98.K1.xml with new keys.
             var r = RunListen(exeDir, 1, txt, target, log, "", "");
             Assert.Single(r);
             Assert.Equal("EStrlSetCreateBinFromTxtJobResult", r[0][0]);
@@ -44,7 +44,7 @@ namespace NorviVo.Tests
             Assert.Matches(Hex64, r[0][3]);
             string list = r[0][1], iv = r[0][2], key = r[0][3];
 
-            // L3: one code by letter form and by number.
+            // Action 3: one code by letter form and by number.
             r = RunListen(exeDir, 3, list, "B3", log, iv, key);
             Assert.Equal(new[] { "EStrlSetCreateBinFromTxtJobResult", "C012X", iv, key }, r.Single());
             r = RunListen(exeDir, 3, list, "17", log, iv, key);

@@ -57,7 +57,7 @@ namespace NorviVo.Tests
             return doc.SelectSingleNode("//*[local-name()='" + localName + "']").InnerText;
         }
 
-        /// <summary>Key digest of wire.md: "exp mod" in lower-case hex without leading zeros, SHA-256.</summary>
+        /// <summary>The bank's key digest: "exp mod" in lower-case hex without leading zeros, SHA-256.</summary>
         static string Digest(ClassKeyHandling key)
         {
             RSAParameters p = key.GetRsaProvider().ExportParameters(false);
@@ -78,6 +78,12 @@ namespace NorviVo.Tests
             RSAParameters auth = config.keysHiaAuth.GetRsaProvider().ExportParameters(false);
             Assert.True(ClassXmlSigning.VerifyAuthSignature(doc, auth));
             Assert.False(ClassXmlSigning.VerifyAuthSignature(doc, config.keysHiaCryp.GetRsaProvider().ExportParameters(false)));
+
+            // signed as a bank reads it: SignedInfo canonicalised in place, with the default
+            // namespace it inherits from the request's root
+            byte[] signedInfo = ClassXmlSigning.GetCanonicalBytes((XmlElement)doc.GetElementsByTagName("SignedInfo", "http://www.w3.org/2000/09/xmldsig#")[0]);
+            Assert.StartsWith("<ds:SignedInfo xmlns=\"urn:org:ebics:H004\" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">", Encoding.UTF8.GetString(signedInfo));
+            Assert.True(config.keysHiaAuth.GetRsaProvider().VerifyData(signedInfo, "SHA256", Convert.FromBase64String(Text(doc, "SignatureValue"))));
 
             doc.SelectSingleNode("//*[local-name()='PartnerID']").InnerText = "Q";
             Assert.False(ClassXmlSigning.VerifyAuthSignature(doc, auth));

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NorviVo.Tests
 {
-    /// <summary>The EBICS part's job runner (N1), started with no part word as the README does.</summary>
+    /// <summary>The EBICS part's job runner, started with no part word as the README does.</summary>
     public class RunnerTests
     {
         static string DayLog(string exeDir)
