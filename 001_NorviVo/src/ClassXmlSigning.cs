@@ -63,13 +63,7 @@ namespace NorviVo
             XmlNode header = root.SelectSingleNode("*[local-name()='header']");
             root.InsertAfter(authSignature, header);
 
-            // SignedInfo is canonicalised as the bank reads it: in the sent text, where its ds
-            // prefix is declared.
-            XmlDocument sent = new XmlDocument();
-            sent.PreserveWhitespace = true;
-            sent.LoadXml(doc.OuterXml);
-            XmlElement sentSignedInfo = (XmlElement)sent.GetElementsByTagName("SignedInfo", xmlnsDs)[0];
-            byte[] signature = keysHiaAuth.GetRsaProvider().SignData(GetCanonicalBytes(sentSignedInfo), "SHA256");
+            byte[] signature = keysHiaAuth.GetRsaProvider().SignData(GetCanonicalBytes(signedInfo), "SHA256");
             AppendDs(authSignature, "SignatureValue").InnerText = Convert.ToBase64String(signature);
 
             signedXml = doc.OuterXml;
