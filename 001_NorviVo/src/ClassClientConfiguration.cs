@@ -177,8 +177,9 @@ namespace NorviVo {
 		/// <returns>A filename, e.g. "C:\data\test.1.IFT.xml"</returns>
 		private string MakeConfigFileName(string configurationName) {
 			int dotPos = configurationName.LastIndexOf('.');
-			if (dotPos >= 0) {
-				configVersion = Convert.ToInt32(configurationName.Substring(dotPos + 1, 3));
+			int version;
+			if (dotPos >= 0 && int.TryParse(configurationName.Substring(dotPos + 1), out version)) {
+				configVersion = version;
 			}
 			return configurationName + ".xml";
 		}
@@ -863,7 +864,7 @@ namespace NorviVo {
 				clientCert.SetPassword(privateKeyFilePwd);
 
 				RSACryptoServiceProvider RsaKey = (RSACryptoServiceProvider)clientCert.GetPrivateKey();
-				byte[] signature = RsaKey.SignData(encodedText, new SHA1CryptoServiceProvider());
+				byte[] signature = RsaKey.SignData(encodedText, new SHA256CryptoServiceProvider());
 
 				// wrap signature in xml
 				ClassSign clientsig = new ClassSign(null, null, null);

@@ -40,11 +40,11 @@ namespace NorviVo
             HAC = 19,
             HPD = 20,
             pain001_ch = 21,               // pain.001 Format with BC: 8836
-            pain001_d_cct = 22,            // pain.001 Format with BC: 30000880; 50040099, mit offiziellem Namespace.
-            pain001_001_003_xic = 23,      // pain.001 Format with BC: 30000880; 50040099, Sparkassen-Namensraum.
+            pain001_d_cct = 22,            // pain.001 Format with BC: 30030880; 50040099, mit offiziellem Namespace.
+            pain001_001_003_xic = 23,      // pain.001 Format with BC: 30030880; 50040099, Sparkassen-Namensraum.
             pain008 = 24,                  // pain.008 Format with BC: 8836
             pain002_ch = 25,               // pain.002 Format with BC: 8836
-            pain002_d = 26,                // pain.002 Format with BC: 30000880; 50040099
+            pain002_d = 26,                // pain.002 Format with BC: 30030880; 50040099
             DtAus_IZV = 27,
             DtAus_DTE = 28,
             DtAus_IZG = 29,
@@ -162,7 +162,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false", 
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // ESR
@@ -172,7 +172,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     #endregion
@@ -185,7 +185,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // Kundenprotokoll
@@ -196,7 +196,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // EBICS.change (BCs 8825 8826 8827 8829 8856 8859 8881 8882 8883 8884 8885 8886 8887 8888 9181 9182 9186).
@@ -206,7 +206,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // VM-Avis (MT 942)
@@ -216,7 +216,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // E-Dokumente
@@ -230,7 +230,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 222: // LSVplus rekap and error list
@@ -241,7 +241,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 223: // LSVplus avis
@@ -251,7 +251,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // Protokoll pain.002
@@ -261,7 +261,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     #endregion
@@ -273,7 +273,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 260:
@@ -282,7 +282,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     #endregion
@@ -296,7 +296,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     #endregion
@@ -318,7 +318,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // MT101
@@ -333,7 +333,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // DTA ohne Prüfsumme
@@ -349,7 +349,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // DTA Eilzahlungen.
@@ -359,7 +359,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // Dispolease.
@@ -369,7 +369,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // DTA Einzel.
@@ -379,7 +379,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // DTA Einzel-Express.
@@ -389,7 +389,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // DTA Testdatei.
@@ -399,7 +399,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // pain.008 swiss
@@ -409,7 +409,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // pain.001 swiss and D
@@ -444,7 +444,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 131:
@@ -453,7 +453,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 132:
@@ -462,7 +462,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 133:
@@ -471,7 +471,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 134:
@@ -480,7 +480,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 135:       // DTAUS zbsp: 'xECS'.
@@ -489,7 +489,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 136:       // DTAUS zbsp: 'xPOZ'.
@@ -498,7 +498,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 137:       // dta auslandszahlung
@@ -507,7 +507,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     // UBS aquison DVD
@@ -517,7 +517,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     case 138: // Generic Ebics Upload
@@ -533,7 +533,7 @@ namespace NorviVo
                             WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                     success ? "true" : "false",
                                                     nodata ? "true" : "false",
-                                                    data.Length > 0 ? "empty" : data));
+                                                    data.Length > 0 ? data : "empty"));
                             data = string.Empty;
                             break;
                         }
@@ -543,7 +543,7 @@ namespace NorviVo
                         WriteLog(string.Format("End of upld. (success: {0}; nodata: {1}; message: {2}",
                                                 success ? "true" : "false",
                                                 nodata ? "true" : "false",
-                                                data.Length > 0 ? "empty" : data));
+                                                data.Length > 0 ? data : "empty"));
                         data = string.Empty;
                         break;
                     #endregion
@@ -584,10 +584,12 @@ namespace NorviVo
                                 WriteLog(string.Format("End of dnld. (success: {0}; nodata: {1}; message: {2}",
                                                         success ? "true" : "false",
                                                         nodata ? "true" : "false",
-                                                        data.Length > 0 ? "empty" : data));
+                                                        data.Length > 0 ? data : "empty"));
                                 data = string.Empty;
                                 break;
                             default:
+                                // No ACK was fetched, so there is no ACK file to report.
+                                nodata = true;
                                 break;
                         }
                         if (!nodata)
@@ -649,6 +651,7 @@ namespace NorviVo
             {
                 jobRcText = exc.Message + "\r\n\r\n" + exc.ToString();
                 WriteLog("Error. Exception: " + jobRcText);
+                SaveJobResult(9, jobRcText);
             }
 
             // Waits until the native layer has left state 3. It runs on every path except codes 1
@@ -727,7 +730,9 @@ namespace NorviVo
                 File.Delete(filename);
                 using (StreamWriter r = new StreamWriter(filename, false, Encoding.GetEncoding(1252)))
                 {
-                    r.Write(l.ToString());
+                    // The last piece of the split had no line break after it, so the one added to it
+                    // is dropped.
+                    r.Write(l.ToString(0, l.Length - 1));
                 }
             }
         }
@@ -1778,7 +1783,7 @@ namespace NorviVo
                 }
                 if (segmentNumber < 1)
                 {
-                    throw new Exception(string.Format("Invalid <SegmentNumber> value: '{0}'", numSegments));
+                    throw new Exception(string.Format("Invalid <SegmentNumber> value: '{0}'", segmentNumber));
                 }
             }
 
@@ -2155,7 +2160,7 @@ namespace NorviVo
                 string ebicsRcFirstStep = DesplayResponseDetail(orderType, out transactionId1, out ctr, responseParser, ebicsVersion);
 
                 // First Step sucessfully completed..
-                if (string.IsNullOrEmpty(transactionId1))
+                if (string.IsNullOrEmpty(transactionId1) || Convert.ToInt32(ebicsRcFirstStep) != 0)
                 {
                     success = false;
                     nodata = true;
@@ -2215,7 +2220,7 @@ namespace NorviVo
                 string ebicsRcSecondStep = DesplayResponseDetail(orderType, out transactionId2, out ctr, responseParser, ebicsVersion);
 
                 // Second Step failed?
-                if (string.IsNullOrEmpty(transactionId2))
+                if (string.IsNullOrEmpty(transactionId2) || Convert.ToInt32(ebicsRcSecondStep) != 0)
                 {
                     success = false;
                     nodata = true;

@@ -593,7 +593,9 @@ namespace NorviVo {
             CopyFromDialog();
 
             bool askBeforeSave = false;
-            SaveValues(askBeforeSave);
+            if (!SaveValues(askBeforeSave)) {
+                return;
+            }
 
             Close();
         }
@@ -606,7 +608,9 @@ namespace NorviVo {
             CopyFromDialog();
 
             bool askBeforeSave = false;
-            SaveValues(askBeforeSave);
+            if (!SaveValues(askBeforeSave)) {
+                return;
+            }
 
             MessageBox.Show(Resources.DieParameterWurdenGespeichert, Resources.Speichern, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
@@ -815,7 +819,7 @@ namespace NorviVo {
 
         void CopyFromDialog() {
             // Convert.ToInt32 throws if the port text is not a whole number. ValidateUsersData
-            // only checks for empty text and brackets.
+            // checks that before.
             this.bic = ((ClassBasicComboItem)comboBoxBank.SelectedItem).Value;
             this.protocol = comboBoxProtocol.SelectedItem.ToString();
             this.dns = textBoxDns.Text;
@@ -844,9 +848,9 @@ namespace NorviVo {
 
             string bankName;
             string bankOrt;
-            GetBankNameOrtFromKommpartner(bic, out bankName, out bankOrt);
 
             try {
+                GetBankNameOrtFromKommpartner(bic, out bankName, out bankOrt);
                 config.SaveDataTableInstitute(bic, protocol, dns, path, port, hostId, partnerId, userid, bankName, bankOrt, ebicsVersion);
 
                 return true;
@@ -892,6 +896,8 @@ namespace NorviVo {
             try {
                 ValidateField(textBoxDns, "DNS");
                 ValidateField(textBoxPort, "Port");
+                // CopyFromDialog reads the port as a number; other text ends in the catch below.
+                Convert.ToInt32(textBoxPort.Text);
                 ValidateField(textBoxPath, "Path");
                 ValidateField(textBoxHostId, "Host ID");
                 ValidateField(textBoxPartnerID, "Partner ID");

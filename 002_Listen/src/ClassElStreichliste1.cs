@@ -308,7 +308,16 @@ namespace Listen
          // 3) Save & Return 'targetfile' as xml - File
          streichliste1.WriteXml(targetFile);
          
-         SaveStreichlisteEncrypted(streichliste1, targetFile, ivString, keyString);
+         try
+         {
+            SaveStreichlisteEncrypted(streichliste1, targetFile, ivString, keyString);
+         }
+         catch (Exception)
+         {
+            // The plain list written above must not stay behind when the encrypted save fails.
+            File.Delete(targetFile);
+            throw;
+         }
 
          return targetFile;
       }

@@ -58,10 +58,11 @@ namespace Listen
                         targetFile = GetTargetFilename(targetFile);
                      }
 
+                     var content = Convert.FromBase64String(xField.InnerText);
                      var fileStream = File.OpenWrite(targetFile);
                      var bw = new BinaryWriter(fileStream);
 
-                     bw.Write(Convert.FromBase64String(xField.InnerText));
+                     bw.Write(content);
                      bw.Close();
                   }
                }
@@ -88,7 +89,7 @@ namespace Listen
       private string GetTargetFilename(string targetBaseName)
       {
          var ext = Path.GetExtension(targetBaseName);
-         var baseName = targetBaseName.Substring(0, targetBaseName.Length - ext.Length) + ".{0}" + ext;
+         var baseName = targetBaseName.Substring(0, targetBaseName.Length - ext.Length).Replace("{", "{{").Replace("}", "}}") + ".{0}" + ext.Replace("{", "{{").Replace("}", "}}");
 
          var runningNr = 000;
          while (true)

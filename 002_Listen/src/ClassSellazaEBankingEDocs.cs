@@ -62,13 +62,13 @@ namespace Listen
                var xContentData = xNode.SelectSingleNode("CONTENT_DATA");
                if (xContentData == null)
                {
-                  // This ends the whole job, not just this attachment, so the document is not
-                  // saved and markers added for earlier attachments in this run are lost.
-                  return; // 'No content'
+                  // Only this attachment is skipped; the markers of the others are still saved.
+                  continue; // 'No content'
                }
+               var content = Convert.FromBase64String(xContentData.InnerText);
                var fileStream = File.OpenWrite(targetFilename);
                var bw = new BinaryWriter(fileStream);
-               bw.Write(Convert.FromBase64String(xContentData.InnerText));
+               bw.Write(content);
                bw.Close();
                
                // Put targetFilename as 'localFilename'
@@ -97,7 +97,7 @@ namespace Listen
       private string GetTargetFilename(string targetDir, string origFilename)
       {
          // Create baseFilename
-         var baseTargetName = Path.Combine(targetDir, DateTime.Today.ToString("yyyy.MM.dd") + ".{0}." + Path.GetFileName(origFilename));
+         var baseTargetName = Path.Combine(targetDir, DateTime.Today.ToString("yyyy.MM.dd") + ".{0}." + Path.GetFileName(origFilename).Replace("{", "{{").Replace("}", "}}"));
        
          // Find first zero-based-running-number that does not exist as file.
          int runningNr = 000;

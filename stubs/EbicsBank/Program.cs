@@ -238,13 +238,13 @@ namespace EbicsBank
                 { "X002", CertificateKey(Find(orderData, "AuthenticationCertificateInfo")) },
                 { "E002", CertificateKey(Find(orderData, "EncryptionCertificateInfo")) }
             };
-            // The signature: PKCS#1 v1.5 SHA-1 over the ASCII bytes of the order data text.
+            // The signature (A005): PKCS#1 v1.5 SHA-256 over the ASCII bytes of the order data text.
             var signatureData = new XmlDocument();
             signatureData.LoadXml(Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(Text(r.Body, "SignatureData")))));
             using (var rsa = new RSACryptoServiceProvider())
             {
                 rsa.ImportParameters(user["A005"]);
-                if (!rsa.VerifyData(Encoding.ASCII.GetBytes(orderDataText), new SHA1CryptoServiceProvider(),
+                if (!rsa.VerifyData(Encoding.ASCII.GetBytes(orderDataText), new SHA256CryptoServiceProvider(),
                                     Convert.FromBase64String(Text(signatureData, "SignatureValue"))))
                 {
                     return KeyManagementResponse(r, "000000", "091301", string.Empty);
@@ -436,7 +436,7 @@ namespace EbicsBank
             }
             if (!verified)
             {
-                return Response(r, "000000", "091301", null, 0, "Transfer", 0, false, string.Empty);
+                return Response(r, "000000", "091301", t.Id, 0, "Transfer", 0, false, string.Empty);
             }
             string dir = Path.Combine(dataDir, "upload", t.OrderType);
             Directory.CreateDirectory(dir);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using Xunit;
 
 namespace NorviVo.Tests
@@ -160,6 +161,24 @@ namespace NorviVo.Tests
             Assert.True(Uploaded("XIC", File.ReadAllBytes(pain)));
             AssertResult(3, "1", "000000 (EBICS_OK)");
             AssertResult(4, "9", "Cannot find file");
+
+            // The bank holds another signature key for the user: it refuses the transfer with a
+            // body rc under the transaction id, and the job fails.
+            string users = Directory.GetFiles(Path.Combine(bank.DataDir, "users")).Single(), keys = File.ReadAllText(users);
+            try
+            {
+                var doc = new XmlDocument();
+                doc.LoadXml(keys);
+                string e002 = ((XmlElement)doc.SelectSingleNode("User/Key[@Version='E002']")).GetAttribute("Modulus");
+                ((XmlElement)doc.SelectSingleNode("User/Key[@Version='A005']")).SetAttribute("Modulus", e002);
+                doc.Save(users);
+                Run(Job(5, 100, dta));
+            }
+            finally
+            {
+                File.WriteAllText(users, keys);
+            }
+            AssertResult(5, "9", "Upload error: 091301");
         }
 
         [Fact]
@@ -176,9 +195,8 @@ namespace NorviVo.Tests
             AssertResult(1, "1", "000000 (EBICS_OK)");
             Assert.True(Uploaded("ZQU", File.ReadAllBytes(f2)));
             AssertResult(2, "1", "000000 (EBICS_OK)");
-            // The exception ends job 3 in Execute's handler, which records no result.
-            Assert.Empty(Results(3));
-            Assert.Contains("Cannot find Modem.ini Entry 3.EBICS", Log());
+            // The exception ends job 3 in Execute's handler, which records it with rc 9.
+            AssertResult(3, "9", "Cannot find Modem.ini Entry 3.EBICS");
         }
 
         [Fact]

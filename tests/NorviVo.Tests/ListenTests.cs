@@ -56,6 +56,13 @@ namespace NorviVo.Tests
             Assert.Empty(r);
             Assert.Contains("Exception:", File.ReadAllText(log));
 
+            // An IV of the wrong length: the encrypted save fails and no plain list stays behind.
+            File.Delete(log);
+            r = RunListen(exeDir, 1, txt, Path.Combine(work, "bad"), log, "00", key);
+            Assert.Empty(r);
+            Assert.Contains("Exception:", File.ReadAllText(log));
+            Assert.False(File.Exists(Path.Combine(work, "bad") + "\\98.K1.xml"));
+
             // A line with an empty code builds nothing.
             File.WriteAllText(txt, Codes(50) + "\r\n");
             File.Delete(log);
@@ -102,7 +109,8 @@ namespace NorviVo.Tests
             byte[] a = { 9, 8, 7 }, b = Encoding.ASCII.GetBytes("pdf two");
             string Att(string name, byte[] data) => "<ATTACHMENT><CONTENT_FILENAME>" + name + "</CONTENT_FILENAME><CONTENT_DATA>"
                 + Convert.ToBase64String(data) + "</CONTENT_DATA></ATTACHMENT>";
-            File.WriteAllText(src, "<MESSAGEDOWNLOAD_RESPONSE><table><record><ATTACHMENT_LIST>" + Att("a.pdf", a) + Att("b.pdf", b)
+            File.WriteAllText(src, "<MESSAGEDOWNLOAD_RESPONSE><table><record><ATTACHMENT_LIST>" + Att("a.pdf", a)
+                + "<ATTACHMENT><CONTENT_FILENAME>none.pdf</CONTENT_FILENAME></ATTACHMENT>" + Att("b.pdf", b)
                 + "</ATTACHMENT_LIST></record></table></MESSAGEDOWNLOAD_RESPONSE>");
 
             Host.RunExe(exeDir, "", "sellaza", src);
@@ -116,7 +124,7 @@ namespace NorviVo.Tests
             var doc = new XmlDocument();
             doc.Load(src);
             var marks = doc.SelectNodes("//ATTACHMENT").Cast<XmlNode>().Select(n => n.SelectSingleNode("localFilename")?.InnerText);
-            Assert.Equal(saved, marks.ToArray());
+            Assert.Equal(new[] { saved[0], null, saved[1] }, marks.ToArray());
 
             Host.RunExe(exeDir, "", "sellaza", src);
             Assert.Equal(3, Directory.GetFiles(dir).Length);

@@ -27,9 +27,12 @@ namespace NorviVo.Tests
             Assert.Contains("Job: 200 (Id: 12)", log);
             Assert.Contains("Unknown job (7)", log);
             Assert.Contains("Invalid contract", log);
-            var result = Host.Results(exeDir).Single().Split('|');
-            Assert.Equal(new[] { "SaveJobResult", "12", "9" }, result.Take(3));
-            Assert.Contains("Invalid contract", result[6]);
+            var results = Host.Results(exeDir).Select(l => l.Split('|')).ToArray();
+            Assert.Equal(2, results.Length);
+            Assert.Equal(new[] { "SaveJobResult", "11", "9" }, results[0].Take(3));
+            Assert.StartsWith("Unknown job (7)", results[0][6]);
+            Assert.Equal(new[] { "SaveJobResult", "12", "9" }, results[1].Take(3));
+            Assert.Contains("Invalid contract", results[1][6]);
         }
 
         [Fact]
