@@ -95,31 +95,29 @@ namespace NorviVo
  
             // Each count is the capacity passed with its buffer, so the library's output is
             // bounded by these sizes.
-            int jobId = 0, jobType = 0, param_count = 512, valuta_count = 512,
-                uch_textschl_count = 512, ebics_message_count = 4096, ebics_message_bytes_count = 0;
+            int jobId = 0, jobType = 0, jobDetail_count = 512, contract_count = 512,
+                filename_count = 512, modemIni_count = 4096, bc = 0;
  
-            int hostId_count = 512, left_payload_count = 512;
+            int logPath_count = 512, dbPath_count = 512;
  
-            StringBuilder param = new StringBuilder(param_count),
-                valuta = new StringBuilder(valuta_count), uch_textschl = new StringBuilder(uch_textschl_count),
-                ebics_message = new StringBuilder(ebics_message_count);
+            StringBuilder jobDetail = new StringBuilder(jobDetail_count),
+                contract = new StringBuilder(contract_count), filename = new StringBuilder(filename_count),
+                modemIni = new StringBuilder(modemIni_count);
  
-            StringBuilder pHostId = new StringBuilder(hostId_count),
-                leftPayload = new StringBuilder(left_payload_count);
+            StringBuilder logPath = new StringBuilder(logPath_count),
+                dbPath = new StringBuilder(dbPath_count);
  
             ClassNativeMethods.GetEbicsJob(ref jobId, ref jobType,
-                 param, param_count,
-                 valuta, valuta_count,
-                 uch_textschl, uch_textschl_count,
-                 ebics_message, ebics_message_count,
-                 ref ebics_message_bytes_count,
-                 pHostId, hostId_count, leftPayload, left_payload_count);
+                 jobDetail, jobDetail_count,
+                 contract, contract_count,
+                 filename, filename_count,
+                 modemIni, modemIni_count,
+                 ref bc,
+                 logPath, logPath_count, dbPath, dbPath_count);
  
-            ClassEClientJob1 myEClientJob = new ClassEClientJob1(
-                jobId, jobType, param.ToString(), valuta.ToString(), uch_textschl.ToString(), ebics_message.ToString(),
-              ebics_message_bytes_count, pHostId.ToString(), leftPayload.ToString(), logFileFullPath, ftxInstallPath);
- 
-            return myEClientJob;
+            return new ClassEClientJob1(
+                jobId, jobType, jobDetail.ToString(), contract.ToString(), filename.ToString(), modemIni.ToString(),
+              bc, logPath.ToString(), dbPath.ToString(), logFileFullPath, ftxInstallPath);
         }
  
         private DateTime GetDateFromFtxDateString(string datum)
