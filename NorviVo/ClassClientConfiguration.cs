@@ -263,10 +263,10 @@ namespace NorviVo {
 		/// <param name="exponentAuthB64">Exponent for key AUT  (base64)</param>
 		/// <param name="versionAuth">The AUT version</param>
 		/// <param name="modulusCryptB64">Modulus for the Crypting key (base64)</param>
-		/// <param name="exponenteCryptB64">Exponent for the Verenc key (base64)</param>
+		/// <param name="exponentCryptB64">Exponent for the Verenc key (base64)</param>
 		/// <param name="versionCrypt">The crypt version</param>
 		public void GetBancsPublicKeys(string hostID, out string modulusAuthB64, out string exponentAuthB64, out string versionAuth
-			, out string modulusCryptB64, out string exponenteCryptB64, out string versionCrypt) {
+			, out string modulusCryptB64, out string exponentCryptB64, out string versionCrypt) {
 			// allow only "accepted" keys !!!!!!!!
 			DataSetClientConfig.DataTablePartnerKeysRow[] rows = dataSetClientConfig.DataTablePartnerKeys.Where(k => k.HostID == hostID && k.Accepted).ToArray();
 			if (rows.Length == 0) {
@@ -278,7 +278,7 @@ namespace NorviVo {
 			exponentAuthB64 = row.ExponentAuthB64;
 			versionAuth = row.VersionAuth;
 			modulusCryptB64 = row.ModulusCryptB64;
-			exponenteCryptB64 = row.ExponentCryptB64;
+			exponentCryptB64 = row.ExponentCryptB64;
 			versionCrypt = row.VersionCrypt;
 		}
 

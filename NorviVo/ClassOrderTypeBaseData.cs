@@ -490,15 +490,13 @@ namespace NorviVo
         /// </summary>
         protected void GetDataTransferAnswerParts(string plainOrderDataText, out string encryptionDigestB64, out string transactionKeyB64, out string orderDataB64)
         {
-            string keyName, keyPartner, keyAuthExp, keyAuthMod, keyCrypExp, keyCrypMod;
-            config.GetBancsPublicKeys(hostId, out keyName, out keyPartner, out keyAuthExp, out keyAuthMod, out keyCrypExp, out keyCrypMod);
+            string modulusAuth, exponentAuth, versionAuth, modulusCrypt, exponentCrypt, versionCrypt;
+            config.GetBancsPublicKeys(hostId, out modulusAuth, out exponentAuth, out versionAuth, out modulusCrypt, out exponentCrypt, out versionCrypt);
 
             // encryption should be done with the public key of the bank
             RSAParameters publicKey = new RSAParameters();
-            // By the position of GetBancsPublicKeys' out parameters, keyCrypExp holds the bank's
-            // encryption exponent and keyAuthMod its encryption modulus.
-            publicKey.Exponent = Convert.FromBase64String(keyCrypExp);
-            publicKey.Modulus = Convert.FromBase64String(keyAuthMod);
+            publicKey.Exponent = Convert.FromBase64String(exponentCrypt);
+            publicKey.Modulus = Convert.FromBase64String(modulusCrypt);
             if (publicKey.Modulus[0] == 0)
             {
                 // take over as it is the bank's signing key if A006, but remove leading 0x00 if length is 256 or 128
