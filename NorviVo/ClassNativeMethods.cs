@@ -34,7 +34,7 @@ namespace NorviVo
             string reserved3, StringBuilder result);
 
         [DllImport(SWOX_DLL, CharSet = CharSet.Ansi)]
-        internal static extern int SetEbicsContractDetails(string url, string userId, string partnerId);
+        internal static extern int SetEbicsContractDetails(string contractFile, string partnerId, string userId);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
         internal static extern IntPtr LoadLibrary(string fileName);

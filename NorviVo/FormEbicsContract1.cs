@@ -1043,17 +1043,17 @@ namespace NorviVo {
         }
 
         internal void SaveContractInFtxDb() {
-            string ebicsHostId;
-            string ebicsUserId;
-            string ebicsPartnerId;
-            string ebicsUrl;
+            string bic;
+            string partnerId;
+            string userId;
+            string contractFile;
             int ebicsInitState;
             string ebicsEbicsVersion;
 
-            config.GetData4FtxDb(out ebicsUrl,
-                                 out ebicsHostId,
-                                 out ebicsUserId,
-                                 out ebicsPartnerId,
+            config.GetData4FtxDb(out contractFile,
+                                 out bic,
+                                 out partnerId,
+                                 out userId,
                                  out ebicsInitState,
                                  out ebicsEbicsVersion);
 
@@ -1068,7 +1068,7 @@ namespace NorviVo {
             int retval = ClassNativeMethods.FTX_AddContract(
                                     this.dbDir,
                                     (int)EnumKommProtokollType.eEbics,
-                                    ebicsUrl, ebicsHostId, ebicsUserId, ebicsPartnerId, string.Empty, string.Empty,
+                                    contractFile, bic, partnerId, userId, string.Empty, string.Empty,
                                     string.Empty,
                                     sb);
         }
@@ -1080,25 +1080,25 @@ namespace NorviVo {
         }
 
         internal void SaveContractDetailsInSwoxDll() {
-            string url;
-            string ebicsHostId;
-            string ebicsPartnerId;
-            string ebicsUserId;
+            string contractFile;
+            string bic;
+            string userId;
+            string partnerId;
             int ebicsInitState;
             string ebicsEbicsVersion;
-            config.GetData4FtxDb(out url,
-                                 out ebicsHostId,
-                                 out ebicsUserId,
-                                 out ebicsPartnerId,
+            config.GetData4FtxDb(out contractFile,
+                                 out bic,
+                                 out partnerId,
+                                 out userId,
                                  out ebicsInitState,
                                  out ebicsEbicsVersion);
 
-            // For a negative state, the URL, partner and user are passed as empty strings.
+            // For a negative state, the contract file, partner and user are passed as empty strings.
             if (ebicsInitState < 0) {
-                ebicsPartnerId = ebicsUserId = url = string.Empty;
+                userId = partnerId = contractFile = string.Empty;
             }
 
-            ClassNativeMethods.SetEbicsContractDetails(url, ebicsUserId, ebicsPartnerId);
+            ClassNativeMethods.SetEbicsContractDetails(contractFile, partnerId, userId);
         }
 
         void ButtonSendH3KMsgClick(object sender, EventArgs e) {
