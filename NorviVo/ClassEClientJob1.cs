@@ -307,7 +307,7 @@ namespace NorviVo
                         WriteLog(string.Format("Start upload DTA/LSV+. ({0})", filename));
                         // For BC 230, pending ACKs are fetched before uploading. If any are found,
                         // the upload is skipped and the job is reported with rc 9.
-                        unexpectedAckReceived = SearchUnecpectedAck(usedDataType = GetDtaLsvPlusFileformat());
+                        unexpectedAckReceived = SearchUnexpectedAck(usedDataType = GetDtaLsvPlusFileformat());
                         if (unexpectedAckReceived)
                         {
                             break;
@@ -324,7 +324,7 @@ namespace NorviVo
                     // MT101
                     case 101:
                         WriteLog(string.Format("Start upload MT101. ({0})", filename));
-                        unexpectedAckReceived = SearchUnecpectedAck(usedDataType = DataType.MT101);
+                        unexpectedAckReceived = SearchUnexpectedAck(usedDataType = DataType.MT101);
                         if (unexpectedAckReceived)
                         {
                             break;
@@ -340,7 +340,7 @@ namespace NorviVo
                     case 105:
                     case 114:
                         WriteLog(string.Format("Start upload DTA without MAC. ({0})", filename));
-                        unexpectedAckReceived = SearchUnecpectedAck(usedDataType = DataType.DtaOhneUnterschrift);
+                        unexpectedAckReceived = SearchUnexpectedAck(usedDataType = DataType.DtaOhneUnterschrift);
                         if (unexpectedAckReceived)
                         {
                             break;
@@ -666,7 +666,7 @@ namespace NorviVo
         /// and whether it is a download. The text is split on both '\n' and '=', so the array is
         /// read as key/value pairs. This only lines up while every line holds exactly one '='.
         /// </summary>
-        private void GetEbicsJob(int jobNr, string modemIniString, out string orderType, out bool isReveive)
+        private void GetEbicsJob(int jobNr, string modemIniString, out string orderType, out bool isReceive)
         {
             // Line endings are normalised to '\n' first, so "\r\n", "\n" and a lone "\r" all split
             // the same way.
@@ -686,7 +686,7 @@ namespace NorviVo
                     }
                     // The value counts as a download only if it begins with "RCV". Any other
                     // prefix is treated as an upload.
-                    isReveive = lines[i + 1].Substring(0, 3) == "RCV";
+                    isReceive = lines[i + 1].Substring(0, 3) == "RCV";
                     // Drops the first four characters and the last one. A value of length 8 yields
                     // the 3 characters at indexes 4 to 6.
                     orderType = lines[i + 1].Substring(4, lines[i + 1].Length-5);
@@ -737,7 +737,7 @@ namespace NorviVo
             }
         }
 
-        private bool SearchUnecpectedAck(DataType usedDataType)
+        private bool SearchUnexpectedAck(DataType usedDataType)
         {
             bool ackFound = false;
             if (bc != 230)
@@ -1023,7 +1023,7 @@ namespace NorviVo
 
         // Wird auch vom Status/Protocol-Job (jobCode 100) verwendet.
         private string GenericDownload(DataType dataType, 
-                                       ref bool success, ref bool nodata, bool isPrimayJob, 
+                                       ref bool success, ref bool nodata, bool isPrimaryJob, 
                                        out int secondJobRc, out string secondJobErrMsg)
         {
             // Job RC defaults to: Error.
@@ -1116,7 +1116,7 @@ namespace NorviVo
                     // Only the primary job writes its result directly. A secondary call hands the
                     // code and text back through the out parameters so it cannot overwrite the
                     // main job's result.
-                    if (isPrimayJob)
+                    if (isPrimaryJob)
                     {
                         SaveJobResult(9, errMsg);
                     }
@@ -1133,7 +1133,7 @@ namespace NorviVo
             if (string.IsNullOrEmpty(jobDetail) || jobDetail[0] == '1')
             {
                 // Normal GenericDownload with one single order type.
-                return GenericDownload(orderType, ref success, ref nodata, isPrimayJob, 
+                return GenericDownload(orderType, ref success, ref nodata, isPrimaryJob, 
                                        out secondJobRc, out secondJobErrMsg, reqMillisecsTimeout, false);
             }
 
@@ -1151,7 +1151,7 @@ namespace NorviVo
             {
                 success1 = false;
                 nodata1 = true;
-                localErrorMessage += GenericDownload(orderType, ref success1, ref nodata1, isPrimayJob, 
+                localErrorMessage += GenericDownload(orderType, ref success1, ref nodata1, isPrimaryJob, 
                                            out secondJobRc, out secondJobErrMsg, reqMillisecsTimeout, cnt>0);
                 success = success1;
                 // nodata can only change from true to false. Once any pass has delivered data, a
@@ -1173,7 +1173,7 @@ namespace NorviVo
         /// with the transaction id. The data ends up in the filename field.
         /// </summary>
         private string GenericDownload(string orderType, 
-                                     ref bool success, ref bool nodata, bool isPrimayJob, 
+                                     ref bool success, ref bool nodata, bool isPrimaryJob, 
                                      out int secondJobRc, out string secondJobErrMsg,
                                      int reqMillisecsTimeout, bool append)
         {
@@ -1248,7 +1248,7 @@ namespace NorviVo
                         success = false;
                         nodata = true;
                         errMsg = string.Format("Invalid 'initState': {0}", initState);
-                        if (isPrimayJob)
+                        if (isPrimaryJob)
                         {
                             SaveJobResult(9, errMsg);
                         }
@@ -1269,7 +1269,7 @@ namespace NorviVo
                 ClassHttp httpClient = null;
 
                 // loops and cntSegments are overwritten from each response by
-                // DesplayResponseDetail. They feed the segment number of the next transfer
+                // DisplayResponseDetail. They feed the segment number of the next transfer
                 // request.
                 int loops = 0; // No of requests to get the complete data (segmentation).
                 int cntSegments = 0;
@@ -1346,7 +1346,7 @@ namespace NorviVo
                         WriteLog(string.Format("Signed Fragment: '{0}'", 
                                  responseParser.SignProofString));
                     }
-                    ebicsRc = DesplayResponseDetail(orderType,
+                    ebicsRc = DisplayResponseDetail(orderType,
                                                     out ebicsTransactionId, 
                                                     out retCode,
                                                     out loops,
@@ -1375,7 +1375,7 @@ namespace NorviVo
                     nodata = true;
 
                     errMsg = GetEbicsErrorText(ebicsRc);
-                    if (isPrimayJob)
+                    if (isPrimaryJob)
                     {
                         SaveJobResult(success ? 1 : 9, errMsg);
                     }
@@ -1414,7 +1414,7 @@ namespace NorviVo
                 // Generell O.k.!
                 success = true;
                 nodata = false;
-                if (isPrimayJob)
+                if (isPrimaryJob)
                 {
                     SaveJobResult(success ? 1 : 9, "000000 (EBICS_OK)");
                 }
@@ -1707,7 +1707,7 @@ namespace NorviVo
         /// transaction phase and segment numbers are checked and the data is written on the last
         /// segment.
         /// </summary>
-        private string DesplayResponseDetail(
+        private string DisplayResponseDetail(
             string orderType,
             out string transactionId, 
             out int datasize,
@@ -1719,7 +1719,7 @@ namespace NorviVo
         {
             transactionId = string.Empty;
             datasize = 0;
-            string orderId;
+            string transactionPhase;
 
             string rcHeader;
             string rcHeaderReport;
@@ -1731,7 +1731,7 @@ namespace NorviVo
                     out rcHeaderReport,
                     out rcData,
                     out transactionId,
-                    out orderId,
+                    out transactionPhase,
                     out numSegments,
                     out segmentNumber,
                     out isLastSegment,
@@ -1749,7 +1749,7 @@ namespace NorviVo
 	Data Len: {8}",
                  rcHeader, rcHeaderReport,
                  rcData,
-                 transactionId, orderId,
+                 transactionId, transactionPhase,
                  numSegments, segmentNumber, isLastSegment ? "true" : "false", 
                  orderData.Length));
 
@@ -1769,13 +1769,13 @@ namespace NorviVo
             {
                 // Segment 1 must arrive in the Initialisation phase and every later segment in the
                 // Transfer phase. Any other combination is rejected before data is written.
-                if (segmentNumber == 1 && orderId.ToLower() != "initialisation")
+                if (segmentNumber == 1 && transactionPhase.ToLower() != "initialisation")
                 {
-                    throw new Exception(string.Format("Invalid <TransactionPhase> value: '{0}'", orderId));
+                    throw new Exception(string.Format("Invalid <TransactionPhase> value: '{0}'", transactionPhase));
                 }
-                if (segmentNumber > 1 && orderId.ToLower() != "transfer")
+                if (segmentNumber > 1 && transactionPhase.ToLower() != "transfer")
                 {
-                    throw new Exception(string.Format("Invalid <TransactionPhase> value: '{0}'", orderId));
+                    throw new Exception(string.Format("Invalid <TransactionPhase> value: '{0}'", transactionPhase));
                 }
                 if (numSegments < 1)
                 {
@@ -1890,7 +1890,7 @@ namespace NorviVo
         /// Upload variant. A non-zero or missing header rc throws. The body rc is returned either
         /// way, and datasize is always 0.
         /// </summary>
-        private string DesplayResponseDetail(
+        private string DisplayResponseDetail(
             string orderType,
             out string transactionId,
             out int datasize,
@@ -1900,14 +1900,14 @@ namespace NorviVo
             string rcHeader;
             string rcHeaderReport;
             string rcData;
-            string orderId;
+            string transactionPhase;
 
             responseParser.GetResultDetails(
                     out rcHeader,
                     out rcHeaderReport,
                     out rcData,
                     out transactionId,
-                    out orderId
+                    out transactionPhase
                 );
             datasize = 0;
 
@@ -1919,7 +1919,7 @@ namespace NorviVo
 	Trans-Phase: {4}",
                  rcHeader, rcHeaderReport,
                  rcData,
-                 transactionId, orderId));
+                 transactionId, transactionPhase));
 
             // Header received?
             if (string.IsNullOrEmpty(rcHeader) || Convert.ToInt32(rcHeader) != 0)
@@ -2157,7 +2157,7 @@ namespace NorviVo
                 string transactionId1;
                 int ctr;
 
-                string ebicsRcFirstStep = DesplayResponseDetail(orderType, out transactionId1, out ctr, responseParser, ebicsVersion);
+                string ebicsRcFirstStep = DisplayResponseDetail(orderType, out transactionId1, out ctr, responseParser, ebicsVersion);
 
                 // First Step sucessfully completed..
                 if (string.IsNullOrEmpty(transactionId1) || Convert.ToInt32(ebicsRcFirstStep) != 0)
@@ -2217,7 +2217,7 @@ namespace NorviVo
                 }
                 // sets: transactionId. Checks: flags.
                 string transactionId2;
-                string ebicsRcSecondStep = DesplayResponseDetail(orderType, out transactionId2, out ctr, responseParser, ebicsVersion);
+                string ebicsRcSecondStep = DisplayResponseDetail(orderType, out transactionId2, out ctr, responseParser, ebicsVersion);
 
                 // Second Step failed?
                 if (string.IsNullOrEmpty(transactionId2) || Convert.ToInt32(ebicsRcSecondStep) != 0)

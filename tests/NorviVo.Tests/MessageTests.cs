@@ -160,7 +160,7 @@ namespace NorviVo.Tests
             string second = Response("Transfer", "", 2, true,
                 "<OrderData>" + Convert.ToBase64String(encrypted, half, encrypted.Length - half) + "</OrderData>");
 
-            // as GenericDownload and DesplayResponseDetail use it
+            // as GenericDownload and DisplayResponseDetail use it
             string rc, report, rcBody, id, phase, data;
             int segments, segment;
             bool last;
