@@ -59,7 +59,7 @@ namespace NorviVo {
 						break;
 					case 1:
 						// AES encrypted
-						ReadEncryptedStreichliste(targetFileName);
+						ReadConfigEncrypted(targetFileName);
 						break;
 					default:
 						throw new Exception(string.Format("Unknown config version: {0}.", this.configVersion));
@@ -628,20 +628,20 @@ namespace NorviVo {
 				modulus = modulus.Substring(1);
 			}
 
-			string thingy = string.Format("{0} {1}", exponent, modulus);
-			byte[] xThingy = Encoding.ASCII.GetBytes(thingy);
+			string keyText = string.Format("{0} {1}", exponent, modulus);
+			byte[] keyBytes = Encoding.ASCII.GetBytes(keyText);
 			SHA256 sha256 = new SHA256Managed();
-			string hash = ToHexString(sha256.ComputeHash(xThingy), true);
+			string hash = ToHexString(sha256.ComputeHash(keyBytes), true);
 			InsertCrLf(ref hash, 48);
 			return hash;
 		}
 
-		private void InsertCrLf(ref string targetString, int zeilenLanege) {
+		private void InsertCrLf(ref string targetString, int zeilenLaenge) {
 			for (int lvl = 0; ; ) {
-				if (lvl + zeilenLanege >= targetString.Length) {
+				if (lvl + zeilenLaenge >= targetString.Length) {
 					break;
 				}
-				lvl += zeilenLanege;
+				lvl += zeilenLaenge;
 				targetString = targetString.Insert(lvl, "\r\n");
 				lvl += 2;
 			}
@@ -732,14 +732,14 @@ namespace NorviVo {
 				int keyLen = 0;
 				rm.Key = HexEncoding.GetBytes(keyPart, out keyLen);
 
-				ICryptoTransform desencrypt = rm.CreateEncryptor(rm.Key, rm.IV);
+				ICryptoTransform encryptor = rm.CreateEncryptor(rm.Key, rm.IV);
 				// Open the output file and wrap it in a crypto stream.
 
 				if (File.Exists(targetFile)) {
 					File.Delete(targetFile);
 				}
 				fsSource = File.OpenWrite(targetFile);
-				cryptoStream = new CryptoStream(fsSource, desencrypt, CryptoStreamMode.Write);
+				cryptoStream = new CryptoStream(fsSource, encryptor, CryptoStreamMode.Write);
 				srOutput = new StreamWriter(cryptoStream);
 
 				this.dataSetClientConfig.WriteXml(srOutput);
@@ -763,7 +763,7 @@ namespace NorviVo {
 		/// Reads the encrypted file to an internal DataTable
 		/// </summary>
 		/// <param name="sourceFile">With a syntax like "C:\data\eClient1"</param>
-		private void ReadEncryptedStreichliste(string sourceFile) {
+		private void ReadConfigEncrypted(string sourceFile) {
 			if (!File.Exists(sourceFile)) {
 				throw new FileNotFoundException(sourceFile);
 			}
@@ -781,11 +781,11 @@ namespace NorviVo {
 				int keyLen = 0;
 				rm.Key = HexEncoding.GetBytes(keyPart, out keyLen);
 
-				ICryptoTransform desencrypt = rm.CreateDecryptor(rm.Key, rm.IV);
+				ICryptoTransform decryptor = rm.CreateDecryptor(rm.Key, rm.IV);
 
 				// Open the input file and wrap it in a crypto stream.
 				fsSource = File.OpenRead(sourceFile);
-				cryptoStream = new CryptoStream(fsSource, desencrypt, CryptoStreamMode.Read);
+				cryptoStream = new CryptoStream(fsSource, decryptor, CryptoStreamMode.Read);
 				srInput = new StreamReader(cryptoStream);
 				this.dataSetClientConfig.ReadXml(srInput);
 
