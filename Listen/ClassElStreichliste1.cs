@@ -21,7 +21,7 @@ namespace Listen
       /// database instead.
       /// </summary>
       private const string OFFICE_WINGS = "OFFICE-WINGS"; // GetOfficeWingsKeyParts() does the magic
-      private const string CONNECTTIONSTRINGTEMPLATE = "Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Registry Path=;Jet OLEDB:Database Locking Mode=1;Jet OLEDB:Database Password=;Data Source=\"{0}\\OffDaten.MDB\";Password={2}{1};Jet OLEDB:Engine Type=5;Jet OLEDB:Global Bulk Transactions=1;Provider=\"Microsoft.Jet.OLEDB.4.0\";Jet OLEDB:System database=\"{0}\\offsys.mdw\";Jet OLEDB:SFP=False;Extended Properties=;Mode=Share Deny None;Jet OLEDB:New Database Password=;Jet OLEDB:Create System Database=False;Jet OLEDB:Don't Copy Locale on Compact=False;Jet OLEDB:Compact Without Replica Repair=False;User ID={1}{2};Jet OLEDB:Encrypt Database=False";
+      private const string CONNECTIONSTRINGTEMPLATE = "Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Registry Path=;Jet OLEDB:Database Locking Mode=1;Jet OLEDB:Database Password=;Data Source=\"{0}\\OffDaten.MDB\";Password={2}{1};Jet OLEDB:Engine Type=5;Jet OLEDB:Global Bulk Transactions=1;Provider=\"Microsoft.Jet.OLEDB.4.0\";Jet OLEDB:System database=\"{0}\\offsys.mdw\";Jet OLEDB:SFP=False;Extended Properties=;Mode=Share Deny None;Jet OLEDB:New Database Password=;Jet OLEDB:Create System Database=False;Jet OLEDB:Don't Copy Locale on Compact=False;Jet OLEDB:Compact Without Replica Repair=False;User ID={1}{2};Jet OLEDB:Encrypt Database=False";
       private const string userPart1 = "DB_CRED_PART_1";
       private const string userPart2 = "DB_CRED_PART_2";
       #endregion
@@ -33,12 +33,11 @@ namespace Listen
       /// </summary>
       public string GetOneCode(string sourceFile, string requestedCode, string ivString, string keyString, out int reqPosition)
       {
-         // * parameters checked in 'SaveStreichlisteEncrypted()' and 'ReadSreichlisteEncrypted()'
+         // * parameters checked in 'SaveStreichlisteEncrypted()' and 'ReadEncryptedStreichliste()'
 
          if (!File.Exists(sourceFile))
          {
-            var ex = new FileNotFoundException("Cannot find file.", sourceFile);
-            throw ex;
+            throw new FileNotFoundException("Cannot find file.", sourceFile);
          }
 
          // ToUpper throws on a null ivString or keyString before the later argument checks run.
@@ -121,8 +120,7 @@ namespace Listen
          // A duplicated CodeNr also ends here, since only exactly one match is accepted.
          if (string.IsNullOrEmpty(code))
          {
-            var ex = new Exception(string.Format("Cannot find the requested code. (Found: {0} elements.)", codes.Length));
-            throw ex;
+            throw new Exception(string.Format("Cannot find the requested code. (Found: {0} elements.)", codes.Length));
          }
 
          // return position in 'reqPosition'
@@ -142,7 +140,7 @@ namespace Listen
          var path = Application.StartupPath;
          // Template slot {0} is the startup folder holding the Jet database; {1}{2} form the user
          // ID and {2}{1} the password.
-         var connectString = string.Format(CONNECTTIONSTRINGTEMPLATE, path, userPart1, userPart2);
+         var connectString = string.Format(CONNECTIONSTRINGTEMPLATE, path, userPart1, userPart2);
 
          OleDbConnection connection = null;
          try
@@ -212,7 +210,7 @@ namespace Listen
       /// <returns>'targetfile' (xml) used.</returns>
       public string GenerateListe(string txtSourceFile, string binTargetDir, string ivString, string keyString)
       {
-         // * parameters checked in 'SaveStreichlisteEncrypted()' and 'ReadSreichlisteEncrypted()'
+         // * parameters checked in 'SaveStreichlisteEncrypted()' and 'ReadEncryptedStreichliste()'
 
          // 0) Read info
          FileStream inputFileStream = null;
@@ -222,8 +220,7 @@ namespace Listen
 
          if (!File.Exists(txtSourceFile))
          {
-            var ex = new FileNotFoundException("Cannot find file.", txtSourceFile);
-            throw ex;
+            throw new FileNotFoundException("Cannot find file.", txtSourceFile);
          }
 
          try
@@ -255,8 +252,7 @@ namespace Listen
          // 1) Check 'infoline'
          if (dataLine.Length < 400)
          {
-            var ex = new Exception("Invalid Fileformat. Data line is too short.");
-            throw ex;
+            throw new Exception("Invalid Fileformat. Data line is too short.");
          }
 
          var semicolonCount = CountSemicolons(dataLine);
@@ -277,14 +273,12 @@ namespace Listen
          }
          catch(Exception ex)
          {
-            var newEx = new Exception("Invalid BC number.", ex);
-            throw newEx;
+            throw new Exception("Invalid BC number.", ex);
          }
          
          if (contract.Length == 0)
          {
-            var ex = new Exception("Invalid contract number/id.");
-            throw ex;
+            throw new Exception("Invalid contract number/id.");
          }
 
          // Output name is {dir}\{BC}.{contract}.xml; an empty binTargetDir throws on the index
@@ -343,13 +337,12 @@ namespace Listen
             row1 = streichliste.DataTableListe1.NewDataTableListe1Row();
             row1.VertragID = contractId;
             // Codes are stored from CodeNr 0, while callers ask by one-based number.
-            row1.CodeNr = 0 + i;
+            row1.CodeNr = i;
             // Fields 0 and 1 hold BC and contract, so code i sits in field i + 2.
             row1.Code = ReadField(dataLine, i + 2); // first two columns mst be ignored.
             if (string.IsNullOrEmpty(row1.Code))
             {
-               var ex = new Exception("Code list is not complete. Empty/missing code fileds detected.");
-               throw ex;
+               throw new Exception("Code list is not complete. Empty/missing code fileds detected.");
             }
             row1.Used = false;
             streichliste.DataTableListe1.AddDataTableListe1Row(row1);
@@ -473,19 +466,19 @@ namespace Listen
          FileStream fs = null;
          System.Security.Cryptography.CryptoStream cryptoStream = null;
          StreamWriter streamWriter = null;
-         System.Security.Cryptography.RijndaelManaged keyAndIVGenerator = null;
+         System.Security.Cryptography.RijndaelManaged rijndael = null;
 
          try
          {
             int dummy;
 
-            keyAndIVGenerator = new System.Security.Cryptography.RijndaelManaged();
+            rijndael = new System.Security.Cryptography.RijndaelManaged();
             // HexEncoding turns the hex text back into bytes; the IV must give 16 bytes and the
             // key a length Rijndael accepts, or the setter throws.
-            keyAndIVGenerator.IV = HexEncoding.GetBytes(ivString, out dummy);
-            keyAndIVGenerator.Key = HexEncoding.GetBytes(keyString, out dummy);
+            rijndael.IV = HexEncoding.GetBytes(ivString, out dummy);
+            rijndael.Key = HexEncoding.GetBytes(keyString, out dummy);
 
-            System.Security.Cryptography.ICryptoTransform encryptor = keyAndIVGenerator.CreateEncryptor(keyAndIVGenerator.Key, keyAndIVGenerator.IV);
+            System.Security.Cryptography.ICryptoTransform encryptor = rijndael.CreateEncryptor(rijndael.Key, rijndael.IV);
 
             // Deleting first matters because OpenWrite does not truncate, and a longer old file
             // would leave trailing bytes after the ciphertext.
@@ -517,15 +510,15 @@ namespace Listen
                fs.Close();
             }
             // Clear the RijndaelManaged object.
-            if (keyAndIVGenerator != null)
+            if (rijndael != null)
             {
-               keyAndIVGenerator.Clear();
+               rijndael.Clear();
             }
          }
       }
       #endregion
 
-      #region ReadSreichlisteEncrypted
+      #region ReadEncryptedStreichliste
       /// <summary>
       /// Fills the given DataSet from a file written by SaveStreichlisteEncrypted with the same IV
       /// and key.
@@ -556,16 +549,16 @@ namespace Listen
          FileStream fs = null;
          System.Security.Cryptography.CryptoStream cs = null;
          StreamReader streamReader = null;
-         System.Security.Cryptography.RijndaelManaged keyAndIVGenerator = null;
+         System.Security.Cryptography.RijndaelManaged rijndael = null;
          try
          {
             int dummy;
 
-            keyAndIVGenerator = new System.Security.Cryptography.RijndaelManaged();
-            keyAndIVGenerator.IV = HexEncoding.GetBytes(ivString, out dummy);
-            keyAndIVGenerator.Key = HexEncoding.GetBytes(keyString, out dummy);
+            rijndael = new System.Security.Cryptography.RijndaelManaged();
+            rijndael.IV = HexEncoding.GetBytes(ivString, out dummy);
+            rijndael.Key = HexEncoding.GetBytes(keyString, out dummy);
 
-            System.Security.Cryptography.ICryptoTransform decryptor = keyAndIVGenerator.CreateDecryptor(keyAndIVGenerator.Key, keyAndIVGenerator.IV);
+            System.Security.Cryptography.ICryptoTransform decryptor = rijndael.CreateDecryptor(rijndael.Key, rijndael.IV);
 
             fs = File.OpenRead(sourceFile);
             cs = new System.Security.Cryptography.CryptoStream(fs, decryptor, System.Security.Cryptography.CryptoStreamMode.Read);
@@ -605,10 +598,10 @@ namespace Listen
                fs = null;
             }
             // Clear the RijndaelManaged object.
-            if (keyAndIVGenerator != null)
+            if (rijndael != null)
             {
-               keyAndIVGenerator.Clear();
-               keyAndIVGenerator = null;
+               rijndael.Clear();
+               rijndael = null;
             }
             // Rethrowing with "throw ex" resets the stack trace to this line.
             throw ex;            
@@ -628,9 +621,9 @@ namespace Listen
                fs.Close();
             }
             // Clear the RijndaelManaged object.
-            if (keyAndIVGenerator != null)
+            if (rijndael != null)
             {
-               keyAndIVGenerator.Clear();
+               rijndael.Clear();
             }
          }
       }
@@ -684,8 +677,7 @@ namespace Listen
          }
          catch (Exception ex)
          {
-            string sMsg = ex.ToString();
-            MessageBox.Show(sMsg);
+            MessageBox.Show(ex.ToString());
             return;
          }
 

@@ -91,7 +91,7 @@ namespace Listen
          var ext = Path.GetExtension(targetBaseName);
          var baseName = targetBaseName.Substring(0, targetBaseName.Length - ext.Length).Replace("{", "{{").Replace("}", "}}") + ".{0}" + ext.Replace("{", "{{").Replace("}", "}}");
 
-         var runningNr = 000;
+         var runningNr = 0;
          while (true)
          {
             var targetName = string.Format(baseName, runningNr.ToString("000"));

@@ -100,7 +100,7 @@ namespace Listen
          var baseTargetName = Path.Combine(targetDir, DateTime.Today.ToString("yyyy.MM.dd") + ".{0}." + Path.GetFileName(origFilename).Replace("{", "{{").Replace("}", "}}"));
        
          // Find first zero-based-running-number that does not exist as file.
-         int runningNr = 000;
+         int runningNr = 0;
          var targetName = string.Empty;
          do
          {
