@@ -110,7 +110,7 @@ namespace NorviVo {
 			DataSetClientConfig.DataTableInstituteRow bank = (DataSetClientConfig.DataTableInstituteRow)dataSetClientConfig.DataTableInstitute.Rows[0];
 			if (bank.IsUseCertsAsKeysNull() || !bank.UseCertsAsKeys) {
 				// from DataTableMyKeys
-				myKeys = dataSetClientConfig.DataTableMyKeys.Where<DataSetClientConfig.DataTableMyKeysRow>(k => k.Id == selectId).Select(k => k.Bazooga).ToArray();
+				myKeys = dataSetClientConfig.DataTableMyKeys.Where(k => k.Id == selectId).Select(k => k.Bazooga).ToArray();
 				if (myKeys.Length < 1) {
 					throw new Exception(string.Format("Cannot load '{0}' from config dataset.", selectId));
 				}
@@ -131,7 +131,7 @@ namespace NorviVo {
 						throw new Exception(string.Format("Cannot LoadOneKey: unknown selectId '{0}'", selectId));
 				}
 
-				myKeys = dataSetClientConfig.DataTableMyCerts.Where<DataSetClientConfig.DataTableMyCertsRow>(c => c.Id == guid).Select(c => c.Bazooga).ToArray();
+				myKeys = dataSetClientConfig.DataTableMyCerts.Where(c => c.Id == guid).Select(c => c.Bazooga).ToArray();
 				if (myKeys.Length < 1) {
 					throw new Exception(string.Format("Cannot load '{0}' from config dataset.", selectId));
 				}

@@ -419,9 +419,7 @@ namespace NorviVo
                         switch (bc)
                         {
                             case 8836: // CH
-                                Pain001Version ver;
-                                ver = GetDetailedPain001Version(filename);
-                                switch (ver)
+                                switch (GetDetailedPain001Version(filename))
                                 {
                                     case Pain001Version.pain_001_001_03:
                                         usedDataType = DataType.pain001_001_003_xic;
@@ -909,8 +907,7 @@ namespace NorviVo
             }
             try
             {
-                int retVal = Convert.ToInt32(cand);
-                return retVal;
+                return Convert.ToInt32(cand);
             }
             catch (Exception)
             {

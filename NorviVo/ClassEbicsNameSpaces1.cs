@@ -17,9 +17,9 @@ namespace NorviVo
         {
             switch (ebicsVersion)
             {
-                case ("H003"):
+                case "H003":
                     return "http://www.ebics.org/H003";
-                case ("H004"):
+                case "H004":
                     return "urn:org:ebics:H004";
                // Any other version, null included, throws rather than returning a default.
                default:

@@ -404,9 +404,9 @@ namespace NorviVo
             // OEV
             switch (origOrderType)
             {
-                case "ZN1": return ("XKC");
-                case "ZN2": return ("XKD");
-                case "ZN7": return ("XL1");
+                case "ZN1": return "XKC";
+                case "ZN2": return "XKD";
+                case "ZN7": return "XL1";
                 default:
                     break;
             }

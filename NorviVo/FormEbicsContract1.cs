@@ -147,7 +147,7 @@ namespace NorviVo {
                 // the presets for defaultBic are still applied.
                 for (int i = 0; i < comboBoxBank.Items.Count; i++) {
                     if (((ClassBasicComboItem)comboBoxBank.Items[i]).Value == defaultBic) {
-                        comboBoxBank.SelectedItem = (ClassBasicComboItem)comboBoxBank.Items[i];
+                        comboBoxBank.SelectedItem = comboBoxBank.Items[i];
                         break;
                     }
                 }
@@ -183,7 +183,7 @@ namespace NorviVo {
                 // host ID with the bank's presets.
                 for (int i = 0; i < comboBoxBank.Items.Count; i++) {
                     if (((ClassBasicComboItem)comboBoxBank.Items[i]).Value == bic) {
-                        comboBoxBank.SelectedItem = (ClassBasicComboItem)comboBoxBank.Items[i];
+                        comboBoxBank.SelectedItem = comboBoxBank.Items[i];
                         break;
                     }
                 }
