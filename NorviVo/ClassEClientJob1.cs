@@ -1083,8 +1083,8 @@ namespace NorviVo
                     reqMillisecsTimeout = 600 * 1000; // millisecs = 10 minutes
                     break;
                 case DataType.pain002_ch:
-                    // BC 8836 and any BC above 99999 use CRC. Smaller BCs use Z01, because per the
-                    // comment below their bank software cannot handle CRC.
+                    // BC 8836 and any BC above 99999 use CRC. Smaller BCs use Z01, because their
+                    // bank software cannot handle CRC.
                     switch (bc)
                     {
                         case 8836:

@@ -27,7 +27,6 @@ namespace NorviVo
             this.useTransactionId = true;
             this.rootElementName = "ebicsRequest";
             this.useTransferReceipt = true;
-            // The receipt code is sent as the string "0"; the existing comment gives 1 for cancel.
             this.transferReceiptCode = "0"; //oder 1 zum abbrechen
 
         }
