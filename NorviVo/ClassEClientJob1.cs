@@ -1833,8 +1833,8 @@ namespace NorviVo
                            (bc == 4835 || bc == 5881)) // KBL, Ebics phase1a: 2013, Thu, 10 Oct 2013, 15:54:49
                         {
                             FileStream fsk = File.Create(filename);
-                            byte[] kar = Convert.FromBase64String(orderData);
-                            fsk.Write(kar, 0, kar.Length);
+                            byte[] orderBytes = Convert.FromBase64String(orderData);
+                            fsk.Write(orderBytes, 0, orderBytes.Length);
                             fsk.Close();
                         }
                         else
@@ -2108,13 +2108,13 @@ namespace NorviVo
                     }
                 }
 
-                ClassSignFile clsSqnce = new ClassSignFile(ctrct.keysIni, ctrct.keysHiaAuth, ctrct.keysHiaCryp);
-                string volDigAsB64 = clsSqnce.GetFileSignatureDataDoc(sourceFile, partnerId, userId);
+                ClassSignFile fileSigner = new ClassSignFile(ctrct.keysIni, ctrct.keysHiaAuth, ctrct.keysHiaCryp);
+                string userSignatureData = fileSigner.GetFileSignatureDataDoc(sourceFile, partnerId, userId);
                 string requestIni;
                 ClassReqInitialisationData initialisationRequest = new ClassReqInitialisationData(
                                     hostId, partnerId, userId, orderType,
                                     ctrct, ebicsVersion, true, false);
-                initialisationRequest.LoadUploadData(sourceFile, volDigAsB64);
+                initialisationRequest.LoadUploadData(sourceFile, userSignatureData);
                 initialisationRequest.CreateXml(out requestIni);
                 initialisationRequest.AddBankPubKeyDigests(ref requestIni);
                 // Clientside transaction key, SignatureB.
