@@ -10,7 +10,7 @@
  * (env SWOX_RESULTS, default ./swox.results.txt), line breaks in values written as \n:
  *   SaveJobResult|jobNr|rc|start|end|protocolFile|text|file|logFile|reserved|protocol|bc
  *   FTX_AddContract|dbDir|type|contractFile|bic|partnerId|userId|r1|r2|r3
- *   SetEbicsContractDetails|url|userId|partnerId
+ *   SetEbicsContractDetails|contractFile|partnerId|userId
  *   EStrlSetGenKeyJobResult|iv|key
  *   EStrlSetCreateBinFromTxtJobResult|target|iv|key
  * Int returns: 1 = ok.
@@ -280,10 +280,10 @@ int FTX_AddContract(const char *dbDir, int type, const char *contractFile, const
     return 1;
 }
 
-int SetEbicsContractDetails(const char *url, const char *userId, const char *partnerId)
+int SetEbicsContractDetails(const char *contractFile, const char *partnerId, const char *userId)
 {
     const char *v[3];
-    v[0] = url; v[1] = userId; v[2] = partnerId;
+    v[0] = contractFile; v[1] = partnerId; v[2] = userId;
     append_result("SetEbicsContractDetails", 3, v);
     return 1;
 }
